@@ -1,0 +1,384 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using BepInEx.Configuration;
+
+namespace LanriVex;
+
+[BepInPlugin("brivovel.beldevio.LanriVex", "LanriVex", "1.0.3")]
+public class Launch : BaseUnityPlugin
+{
+    /// <summary>
+    /// Runs before the scene registers prefabs, so added prefabs are inside m_prefabs when the
+    /// scene builds its lookup.
+    /// </summary>
+    [HarmonyPatch(typeof(ZNetScene), "Awake")]
+    private static class ZNetScene_Awake_Patch
+    {
+        private static void Prefix(ZNetScene __instance)
+        {
+            if (__instance == null)
+            {
+                return;
+            }
+
+            GameObject gameObject = __instance.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "Hammer");
+            if ((UnityEngine.Object)gameObject == (UnityEngine.Object)null)
+            {
+                return;
+            }
+
+            ItemDrop component = gameObject.GetComponent<ItemDrop>();
+            if ((UnityEngine.Object)component == (UnityEngine.Object)null)
+            {
+                return;
+            }
+
+            PieceTable buildPieces = component.m_itemData.m_shared.m_buildPieces;
+            if ((UnityEngine.Object)buildPieces == (UnityEngine.Object)null)
+            {
+                return;
+            }
+
+            foreach (GameObject prefab in prefabs)
+            {
+                if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+                {
+                    continue;
+                }
+
+                // Materials are queued here for every custom prefab; the shader fix runs once
+                // after the loop.
+                ShaderReplacment.Replace(prefab);
+
+                if (((UnityEngine.Object)prefab).name == "piece_hearthmark_bal")
+                {
+                    // Setup runs before the recipe because EnsurePiece supplies the Piece
+                    // component the recipe needs.
+                    SetupHearthMark(prefab, __instance);
+                    CreateHearthMarkRecipe(prefab, __instance);
+                }
+
+                if (((UnityEngine.Object)prefab).name == "piece_standsign_bal")
+                {
+                    CreateSignStandRecipe(prefab, __instance);
+                }
+
+                // Matched by name so a repeat Awake does not add the piece to the hammer menu
+                // twice.
+                if (!buildPieces.m_pieces.Any(x => (UnityEngine.Object)x != (UnityEngine.Object)null && ((UnityEngine.Object)x).name == ((UnityEngine.Object)prefab).name))
+                {
+                    buildPieces.m_pieces.Add(prefab);
+                }
+
+                if (!__instance.m_prefabs.Any(x => (UnityEngine.Object)x != (UnityEngine.Object)null && ((UnityEngine.Object)x).name == ((UnityEngine.Object)prefab).name))
+                {
+                    __instance.m_prefabs.Add(prefab);
+                }
+            }
+
+            // Runs after all prefabs are queued so every collected material is remapped in one
+            // pass.
+            ShaderReplacment.runMaterialFix();
+        }
+    }
+
+    public const string PluginGUID = "brivovel.beldevio.LanriVex";
+
+    public const string PluginName = "LanriVex";
+
+    public const string PluginVersion = "1.0.3";
+
+    private readonly Harmony harmony = new Harmony("brivovel.beldevio.LanriVex");
+
+    public static JsonLoader jsonLoader = new JsonLoader();
+
+    private static AssetBundle? assetBundle;
+
+    private static readonly List<GameObject> prefabs = new List<GameObject>();
+
+    private static readonly string[] bundleNames = new string[1] { "hearthmark" };
+
+    private static readonly string[] prefabNames = new string[1] { "piece_hearthmark_bal" };
+
+    private void Awake()
+    {
+        // Translations load before patching so the dictionaries exist when the localization
+        // prefixes run.
+        jsonLoader.loadJson();
+        LoadAllAssetBundles();
+        harmony.PatchAll();
+    }
+
+    private void OnDestroy()
+    {
+        harmony.UnpatchSelf();
+    }
+
+    private static void LoadAllAssetBundles()
+    {
+        foreach (string item in bundleNames)
+        {
+            // Only the last loaded bundle stays in this field; prefabs from every bundle are still
+            // collected.
+            assetBundle = GetAssetBundleFromResources(item);
+            if ((UnityEngine.Object)assetBundle != (UnityEngine.Object)null)
+            {
+                LoadPrefabs(assetBundle);
+            }
+        }
+    }
+
+    private static AssetBundle? GetAssetBundleFromResources(string filename)
+    {
+        Assembly executingAssembly = Assembly.GetExecutingAssembly();
+        // Matches by suffix; SingleOrDefault throws if more than one resource name ends with the
+        // filename.
+        string name = executingAssembly.GetManifestResourceNames().SingleOrDefault((string str) => str.EndsWith(filename));
+        if (string.IsNullOrEmpty(name))
+        {
+            UnityEngine.Debug.LogError("[LanriVex] Missing embedded asset bundle: " + filename);
+            return null;
+        }
+
+        using Stream stream = executingAssembly.GetManifestResourceStream(name);
+        if (stream == null)
+        {
+            UnityEngine.Debug.LogError("[LanriVex] Failed opening embedded asset bundle stream: " + filename);
+            return null;
+        }
+
+        // Unity reads the stream here, before the using block disposes it.
+        return AssetBundle.LoadFromStream(stream);
+    }
+
+    private static void LoadPrefabs(AssetBundle bundle)
+    {
+        if ((UnityEngine.Object)bundle == (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        foreach (string item in prefabNames)
+        {
+            // Prefabs are looked up by their full asset path inside the bundle, so bundle layout
+            // must match this folder.
+            GameObject prefab = bundle.LoadAsset<GameObject>("Assets/Custom/LanriVex/Pieces/" + item + ".prefab");
+            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            {
+                UnityEngine.Debug.LogError("[LanriVex] Missing prefab in bundle: " + item);
+                continue;
+            }
+
+            // Activated so the registered prefab spawns active.
+            prefab.SetActive(true);
+            // Skips a second prefab whose name is already held.
+            if (!prefabs.Any(x => (UnityEngine.Object)x != (UnityEngine.Object)null && ((UnityEngine.Object)x).name == ((UnityEngine.Object)prefab).name))
+            {
+                prefabs.Add(prefab);
+            }
+        }
+    }
+
+    private static void SetupHearthMark(GameObject prefab, ZNetScene scene)
+    {
+        if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || (UnityEngine.Object)scene == (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        EnsureZNetView(prefab);
+        EnsurePiece(prefab);
+
+        BrivovelHearthMark brivovelHearthMark = prefab.GetComponent<BrivovelHearthMark>();
+        if ((UnityEngine.Object)brivovelHearthMark == (UnityEngine.Object)null)
+        {
+            brivovelHearthMark = prefab.AddComponent<BrivovelHearthMark>();
+        }
+
+        // Effects are borrowed from the ward prefab; when it is absent the mark keeps whatever
+        // effects it already had.
+        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "guard_stone");
+        PrivateArea privateArea = ((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? gameObject.GetComponent<PrivateArea>() : null;
+
+        Transform transform = prefab.transform.Find("AreaMarker");
+        Transform transform2 = prefab.transform.Find("zone");
+        Transform transform3 = prefab.transform.Find("_enabled");
+        Transform transform4 = prefab.transform.Find("_disabled");
+
+        brivovelHearthMark.m_name = "$tag_hearthmark_name_bal";
+        // The radius also sizes the area marker circle and the trigger collider in the helpers
+        // below.
+        brivovelHearthMark.m_radius = 15f;
+        brivovelHearthMark.m_updateConnectionsInterval = 2f;
+        brivovelHearthMark.m_requireWardAccess = true;
+        brivovelHearthMark.m_localZoneMessageCooldown = 4f;
+        brivovelHearthMark.m_globalMessageCooldown = 2f;
+        brivovelHearthMark.m_sameTextRepeatCooldown = 8f;
+        brivovelHearthMark.m_presenceCheckInterval = 0.1f;
+        brivovelHearthMark.m_nameCharacterLimit = 64;
+        brivovelHearthMark.m_radiusCharacterLimit = 8;
+        // Without a child named "AreaMarker", falls back to the first CircleProjector anywhere
+        // below, inactive ones included.
+        brivovelHearthMark.m_areaMarker = ((UnityEngine.Object)transform != (UnityEngine.Object)null) ? transform.GetComponent<CircleProjector>() : prefab.GetComponentInChildren<CircleProjector>(includeInactive: true);
+        brivovelHearthMark.m_enabledVisual = (((UnityEngine.Object)transform3 != (UnityEngine.Object)null) ? transform3.gameObject : null);
+        brivovelHearthMark.m_disabledVisual = (((UnityEngine.Object)transform4 != (UnityEngine.Object)null) ? transform4.gameObject : null);
+        brivovelHearthMark.m_triggerCollider = (((UnityEngine.Object)transform2 != (UnityEngine.Object)null) ? transform2.GetComponent<CapsuleCollider>() : null);
+        // Trigger creation is turned off, so a prefab without a "zone" capsule gets only the
+        // warning below.
+        brivovelHearthMark.m_createTriggerIfMissing = false;
+
+        if ((UnityEngine.Object)brivovelHearthMark.m_triggerCollider == (UnityEngine.Object)null)
+        {
+            UnityEngine.Debug.LogWarning("[LanriVex] Missing CapsuleCollider on child 'zone' in prefab '" + ((UnityEngine.Object)prefab).name + "'.");
+        }
+
+        if ((UnityEngine.Object)privateArea != (UnityEngine.Object)null)
+        {
+            brivovelHearthMark.m_connectEffect = privateArea.m_connectEffect;
+            brivovelHearthMark.m_inRangeEffect = privateArea.m_inRangeEffect;
+            brivovelHearthMark.m_enableEffect = privateArea.m_activateEffect;
+            brivovelHearthMark.m_disableEffect = privateArea.m_deactivateEffect;
+        }
+
+        SetupAreaMarker(brivovelHearthMark);
+        SetupTrigger(brivovelHearthMark);
+        SetupVisualStateObjects(brivovelHearthMark);
+    }
+
+    private static void SetupAreaMarker(BrivovelHearthMark mark)
+    {
+        if ((UnityEngine.Object)mark == (UnityEngine.Object)null || (UnityEngine.Object)mark.m_areaMarker == (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        mark.m_areaMarker.m_radius = mark.m_radius;
+        // The circle starts hidden; showing it is left to the mark component.
+        mark.m_areaMarker.gameObject.SetActive(value: false);
+    }
+
+    private static void SetupTrigger(BrivovelHearthMark mark)
+    {
+        if ((UnityEngine.Object)mark == (UnityEngine.Object)null || (UnityEngine.Object)mark.m_triggerCollider == (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        mark.m_triggerCollider.isTrigger = true;
+        // Example: m_radius 15 gives a trigger capsule of radius 15 in the collider's local units.
+        mark.m_triggerCollider.radius = mark.m_radius;
+    }
+
+    private static void SetupVisualStateObjects(BrivovelHearthMark mark)
+    {
+        if ((UnityEngine.Object)mark == (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        if ((UnityEngine.Object)mark.m_enabledVisual != (UnityEngine.Object)null)
+        {
+            // The piece starts in the enabled look.
+            mark.m_enabledVisual.SetActive(value: true);
+        }
+
+        if ((UnityEngine.Object)mark.m_disabledVisual != (UnityEngine.Object)null)
+        {
+            mark.m_disabledVisual.SetActive(value: false);
+        }
+    }
+
+    private static void EnsureZNetView(GameObject prefab)
+    {
+        if ((UnityEngine.Object)prefab.GetComponent<ZNetView>() != (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        ZNetView zNetView = prefab.AddComponent<ZNetView>();
+        // Persistent, so placed pieces are saved with the world.
+        zNetView.m_persistent = true;
+        zNetView.m_type = ZDO.ObjectType.Default;
+    }
+
+    private static void EnsurePiece(GameObject prefab)
+    {
+        if ((UnityEngine.Object)prefab.GetComponent<Piece>() == (UnityEngine.Object)null)
+        {
+            prefab.AddComponent<Piece>();
+        }
+    }
+
+    private static void CreateHearthMarkRecipe(GameObject prefab, ZNetScene scene)
+    {
+        Piece piece = prefab.GetComponent<Piece>();
+        if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        piece.m_name = "$tag_hearthmark_name_bal";
+        piece.m_description = "$piece_hearthtmark_bal_description";
+        piece.m_category = Piece.PieceCategory.Misc;
+
+        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "piece_workbench");
+        if ((UnityEngine.Object)gameObject != (UnityEngine.Object)null)
+        {
+            piece.m_craftingStation = gameObject.GetComponent<CraftingStation>();
+        }
+
+        // Requirements whose item prefab is not found are dropped, so the recipe may hold fewer
+        // than four entries.
+        piece.m_resources = new Piece.Requirement[4]
+        {
+            Requirement(scene, "Thunderstone", 1),
+            Requirement(scene, "Feathers", 3),
+            Requirement(scene, "FineWood", 2),
+            Requirement(scene, "BoneFragments", 3)
+        }.Where<Piece.Requirement>(x => (UnityEngine.Object)x.m_resItem != (UnityEngine.Object)null).ToArray<Piece.Requirement>();
+    }
+
+    private static void CreateSignStandRecipe(GameObject prefab, ZNetScene scene)
+    {
+        Piece piece = prefab.GetComponent<Piece>();
+        if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+        {
+            return;
+        }
+
+        piece.m_name = "$piece_standsign_bal";
+        piece.m_description = "";
+        piece.m_category = Piece.PieceCategory.Misc;
+
+        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "forge");
+        if ((UnityEngine.Object)gameObject != (UnityEngine.Object)null)
+        {
+            piece.m_craftingStation = gameObject.GetComponent<CraftingStation>();
+        }
+
+        piece.m_resources = new Piece.Requirement[3]
+        {
+            Requirement(scene, "Copper", 2),
+            Requirement(scene, "FineWood", 6),
+            Requirement(scene, "Coal", 1)
+        }.Where<Piece.Requirement>(x => (UnityEngine.Object)x.m_resItem != (UnityEngine.Object)null).ToArray<Piece.Requirement>();
+    }
+
+    private static Piece.Requirement Requirement(ZNetScene scene, string prefabName, int amount)
+    {
+        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == prefabName);
+        // m_recover returns the materials when the piece is removed.
+        return new Piece.Requirement
+        {
+            m_amount = amount,
+            m_recover = true,
+            m_resItem = ((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? gameObject.GetComponent<ItemDrop>() : null
+        };
+    }
+}
