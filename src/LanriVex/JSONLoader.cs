@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using LitJson2;
+using LitJson;
 using UnityEngine;
 using BepInEx;
 

@@ -117,7 +117,7 @@ public class Launch : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony.UnpatchSelf();
+        harmony.UnpatchAll(harmony.Id);
     }
 
     private static void LoadAllAssetBundles()
