@@ -104,7 +104,7 @@ public class Launch : BaseUnityPlugin
 
     private static readonly string[] bundleNames = new string[1] { "hearthmark" };
 
-    private static readonly string[] prefabNames = new string[1] { "piece_hearthmark_bal" };
+    private static readonly string[] prefabNames = new string[2] { "piece_hearthmark_bal", "piece_standsign_bal" };
 
     private void Awake()
     {
