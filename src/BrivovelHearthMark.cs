@@ -325,7 +325,7 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
             return;
 
         bool enabled = !IsEnabled();
-        List<BrivovelHearthMark> areas = IsEnabled() ? GetConnectedAreas(true) : new List<BrivovelHearthMark> { this };
+        List<BrivovelHearthMark> areas = IsEnabled() ? new List<BrivovelHearthMark>(GetConnectedAreas(true)) : new List<BrivovelHearthMark> { this };
 
         for (int i = 0; i < areas.Count; i++)
         {

@@ -30,7 +30,7 @@ public static class BrivovelHearthMarkNetworkSync
         }
         else
         {
-            targets = source.GetConnectedAreas(true);
+            targets = new List<BrivovelHearthMark>(source.GetConnectedAreas(true));
         }
 
         for (int i = 0; i < targets.Count; i++)
@@ -65,7 +65,7 @@ public static class BrivovelHearthMarkNetworkSync
         }
         else
         {
-            targets = source.GetConnectedAreas(true);
+            targets = new List<BrivovelHearthMark>(source.GetConnectedAreas(true));
         }
 
         for (int i = 0; i < targets.Count; i++)

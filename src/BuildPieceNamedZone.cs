@@ -704,6 +704,8 @@ public class BuildPieceNamedZone : MonoBehaviour, TextReceiver
 
         if (string.IsNullOrWhiteSpace(name))
             return;
+
+        ShowCenterMessage(TagMsgZoneLeft + ": " + name);
     }
 
     private void ShowBiomeLikeMessage(string text, bool playStinger)

@@ -204,7 +204,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-        => Console.WriteLine("[" + type + "] " + msg);
+        => Console.WriteLine("[" + type + "] " + Localization.instance.Localize(msg));
 }
 
 public class MessageHud : MonoBehaviour

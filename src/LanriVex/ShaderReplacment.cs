@@ -232,8 +232,9 @@ public class ShaderReplacment
 		if (name.Contains("Standard Surface"))
 		{
 			result = name.Replace("Custom", "Particles");
-			// Example: "Custom/Standard Surface2" becomes "Particles/Standard Surface".
-			result = result.Replace("Standard Surface2", "Standard Surface");
+			// Example: "Custom/Standard Surface" and "Custom/Standard Surface2" both become
+			// "Particles/Standard Surface2".
+			result = result.Replace("Standard Surface2", "Standard Surface").Replace("Standard Surface", "Standard Surface2");
 		}
 		if (name.Contains("Standard Unlit"))
 		{
