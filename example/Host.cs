@@ -16,6 +16,9 @@ public class Host
 {
     public const float FrameSeconds = 0.1f;
 
+    // A command is one action of the player, slower than the 0.25 s that a hover lasts.
+    public const int CommandFrames = 3;
+
     public const string Commands = "pieces | place <prefab> <x> <z> | hover <n>[/<child>] | use <n>[/<child>] [shift|alt|ctrl] | type <text> | key <n> +|- | walk <x> <z> | wait <seconds> | remove <n> | lang <language> | quit";
 
     private const string GameShaders = "shader=Custom/Piece\nshader=Lux Lit Particles/ Bumped\nshader=Lux Lit Particles/ Tess Bumped\nshader=Particles/Standard Surface2\nshader=Particles/Standard Unlit2";
@@ -101,7 +104,7 @@ public class Host
     public bool Run(string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        int frames = 1;
+        int frames = CommandFrames;
         switch (words.Length == 0 ? string.Empty : words[0])
         {
             case "":
