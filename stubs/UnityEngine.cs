@@ -394,22 +394,36 @@ namespace UnityEngine
     public class AssetBundle : Object
     {
         private readonly Dictionary<string, Object> m_assets = new Dictionary<string, Object>();
+        private Stream m_stream;
 
         public bool isStreamedSceneAssetBundle => false;
 
-        public static AssetBundle LoadFromStream(Stream stream)
+        // As in Unity, the stream is read when an asset is first asked for, so it must stay open.
+        public static AssetBundle LoadFromStream(Stream stream) => new AssetBundle { m_stream = stream };
+
+        private Dictionary<string, Object> Assets
         {
-            AssetBundle bundle = new AssetBundle();
+            get
+            {
+                if (m_stream != null)
+                    Read();
+                return m_assets;
+            }
+        }
+
+        private void Read()
+        {
             List<(Component owner, string field, GameObject root, string child)> references = new List<(Component, string, GameObject, string)>();
             GameObject root = null;
-            using StreamReader reader = new StreamReader(stream);
+            using StreamReader reader = new StreamReader(m_stream);
+            m_stream = null;
             for (string line = reader.ReadLine(); line != null; line = reader.ReadLine())
             {
                 if (line.Trim().Length == 0 || line.StartsWith("#"))
                     continue;
 
                 int shaderAt = line.IndexOf("shader=", StringComparison.Ordinal);
-                Shader shader = shaderAt < 0 ? null : bundle.GetShader(line.Substring(shaderAt + "shader=".Length).Trim());
+                Shader shader = shaderAt < 0 ? null : GetShader(line.Substring(shaderAt + "shader=".Length).Trim());
                 string[] words = (shaderAt < 0 ? line : line.Substring(0, shaderAt)).Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0)
                     continue;
@@ -419,7 +433,7 @@ namespace UnityEngine
                 if (isChild)
                     gameObject.transform.parent = root.transform;
                 else
-                    bundle.m_assets[words[0]] = root = gameObject;
+                    m_assets[words[0]] = root = gameObject;
 
                 Component last = null;
                 foreach (string word in words.Skip(1))
@@ -441,8 +455,6 @@ namespace UnityEngine
                 GameObject target = prefab.transform.Find(child).gameObject;
                 info.SetValue(owner, info.FieldType == typeof(GameObject) ? target : target.GetComponent(info.FieldType));
             }
-
-            return bundle;
         }
 
         private Shader GetShader(string name)
@@ -456,11 +468,11 @@ namespace UnityEngine
             .Select(assembly => assembly.GetType(name) ?? assembly.GetType("UnityEngine." + name))
             .First(type => type != null);
 
-        public T LoadAsset<T>(string name) where T : Object => m_assets.TryGetValue(name, out Object asset) ? asset as T : null;
+        public T LoadAsset<T>(string name) where T : Object => Assets.TryGetValue(name, out Object asset) ? asset as T : null;
 
-        public T[] LoadAllAssets<T>() where T : Object => m_assets.Values.OfType<T>().ToArray();
+        public T[] LoadAllAssets<T>() where T : Object => Assets.Values.OfType<T>().ToArray();
 
-        public string[] GetAllAssetNames() => m_assets.Keys.ToArray();
+        public string[] GetAllAssetNames() => Assets.Keys.ToArray();
     }
 
     public static class Resources

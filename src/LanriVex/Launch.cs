@@ -146,14 +146,15 @@ public class Launch : BaseUnityPlugin
             return null;
         }
 
-        using Stream stream = executingAssembly.GetManifestResourceStream(name);
+        Stream stream = executingAssembly.GetManifestResourceStream(name);
         if (stream == null)
         {
             UnityEngine.Debug.LogError("[LanriVex] Failed opening embedded asset bundle stream: " + filename);
             return null;
         }
 
-        // Unity reads the stream here, before the using block disposes it.
+        // The stream stays open: Unity reads the bundle's assets from it for as long as the bundle is
+        // loaded.
         return AssetBundle.LoadFromStream(stream);
     }
 
