@@ -14,16 +14,22 @@ public class StartTests : HostTests
     }
 
     [Fact]
-    public void Start_LoadsEveryJsonUnderItsFileName_CreatesAMissingFolder_AndPatches()
+    public void Start_LoadsEveryJsonUnderItsFileName_CreatesAMissingFolder_SkipsAMalformedFile_AndPatches()
     {
         Assert.Equal("Hearth mark", BrivovelTranslator.getLanguage("English")["tag_hearthmark_name_bal"]);
         Assert.Equal("An", BrivovelTranslator.getLanguage("German")["tag_hearthmark_state_on_bal"]);
 
         string configPath = Paths.ConfigPath;
+        string created = Path.Combine(Folder, "empty", "LanriVex-translation");
         Paths.ConfigPath = Path.Combine(Folder, "empty");
         Launch.jsonLoader.loadJson();
+        Assert.True(Directory.Exists(created));
+        File.WriteAllText(Path.Combine(created, "Broken.json"), "{ \"tag_hearthmark_state_on_bal\": ");
+        File.WriteAllText(Path.Combine(created, "Dutch.json"), "{ \"tag_hearthmark_state_on_bal\": \"Aan\" }");
+        Launch.jsonLoader.loadJson();
         Paths.ConfigPath = configPath;
-        Assert.True(Directory.Exists(Path.Combine(Folder, "empty", "LanriVex-translation")));
+        Assert.Equal("Aan", BrivovelTranslator.getLanguage("Dutch")["tag_hearthmark_state_on_bal"]);
+        Assert.Contains("Loading FAILED file: " + Path.Combine(created, "Broken.json"), Output());
 
         string[] patched = Harmony.GetAllPatchedMethods()
             .Where(method => Harmony.GetPatchInfo(method).Owners.Contains(Launch.PluginGUID))

@@ -89,8 +89,17 @@ public class JsonLoader
             // under "German".
             string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(text);
             string text2 = File.ReadAllText(text);
-            // Malformed JSON throws here and stops loading of all remaining files.
-            JsonData jsonData = JsonMapper.ToObject(text2);
+            // Malformed JSON skips this file only; the remaining files still load.
+            JsonData jsonData;
+            try
+            {
+                jsonData = JsonMapper.ToObject(text2);
+            }
+            catch (JsonException)
+            {
+                Debug.LogError("LanriVex: Loading FAILED file: " + text);
+                continue;
+            }
             Dictionary<string, string> dictionary = new();
             foreach (string key in jsonData.Keys)
             {
