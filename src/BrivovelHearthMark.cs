@@ -76,7 +76,7 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
     private EditMode m_editMode = EditMode.None;
     private float m_connectionUpdateTime = -1000f;
     private float m_lastHoverTime = -1000f;
-    private float m_lastLocalZoneMessageTime = -999f;
+    private float m_lastLocalZoneMessageTime = float.NegativeInfinity;
     private float m_nextPresenceCheckTime = -999f;
     private bool m_localPlayerInside;
     private string m_lastEnteredResolvedName = string.Empty;
@@ -548,7 +548,7 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
         float clamped = Mathf.Clamp(seconds, 60f, 86400f);
         m_nview.GetZDO().Set(ZdoKeyMessageCooldownSeconds, clamped);
         m_nview.GetZDO().Set(ZdoKeyMessageCooldownStamp, stamp);
-        m_lastLocalZoneMessageTime = -999f;
+        m_lastLocalZoneMessageTime = float.NegativeInfinity;
         InvalidateConnectionCache();
     }
 

@@ -189,7 +189,7 @@ public class HearthMarkTests : HostTests
     }
 
     [Fact]
-    public void EnteringANamedArea_ShowsTheBannerOnce_HeldBackByTheDelays_AndNoneWhenDisabled()
+    public void EnteringANamedArea_ShowsTheBannerOnce_EvenUnderALongDelay_HeldBackByTheDelays_AndNoneWhenDisabled()
     {
         BrivovelHearthMark home = PlaceMark(0f, 0f);
         BrivovelHearthMark away = PlaceMark(100f, 0f);
@@ -201,6 +201,8 @@ public class HearthMarkTests : HostTests
         }
 
         Use(off, shift: true);
+        Use(home, KeyCode.LeftControl);
+        Type("1440");
         Output();
 
         Walk(0f, 0f);
