@@ -852,6 +852,7 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
         if (player == null || m_triggerCollider == null)
             return;
 
+        ApplyRadiusVisuals(GetRadius());
         bool insideNow = IsPlayerInsideZone(player);
         if (insideNow == m_localPlayerInside)
             return;

@@ -332,6 +332,7 @@ public class BuildPieceNamedZone : MonoBehaviour, TextReceiver
         if (player == null || m_triggerCollider == null)
             return;
 
+        ApplyRadiusVisuals(GetRadius());
         bool inside = IsPlayerInsideZone(player);
         // The banner logic runs only on a change between inside and outside, not on every check.
         if (inside == m_localPlayerInside)

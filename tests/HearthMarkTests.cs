@@ -159,7 +159,7 @@ public class HearthMarkTests : HostTests
     }
 
     [Fact]
-    public void RangeKeys_WhileHovering_StepTheRadiusBetween1And50_AndTriggerMarkerAndConnectionsFollow()
+    public void RangeKeys_WhileHovering_StepTheRadiusBetween1And50_AndTriggerMarkerAndConnectionsFollow_AsOnEveryClient()
     {
         BrivovelHearthMark mark = PlaceMark(0f, 0f);
         BrivovelHearthMark other = PlaceMark(17f, 0f);
@@ -186,6 +186,10 @@ public class HearthMarkTests : HostTests
             Press(mark, KeyCode.KeypadMinus);
         Assert.Equal(1f, mark.GetRadius());
         Assert.Equal(1f, mark.m_triggerCollider.radius);
+
+        mark.GetComponent<ZNetView>().GetZDO().Set(BrivovelHearthMark.ZdoKeyRadius, 30f);
+        Host.Frames(2);
+        Assert.Equal(30f, mark.m_triggerCollider.radius);
     }
 
     [Fact]

@@ -37,6 +37,9 @@ public class StandSignTests : HostTests
         Assert.Contains("[Center] Radius set: 20m", Output());
         Assert.EndsWith("Radius: </b></color>20/50", sign.m_radiusSwitch.GetHoverText());
         Assert.Equal(20f, sign.m_triggerCollider.radius);
+        sign.GetComponent<ZNetView>().GetZDO().Set(BuildPieceNamedZone.ZdoKeyRadius, 25);
+        Host.Frames(2);
+        Assert.Equal(25f, sign.m_triggerCollider.radius);
 
         Assert.Contains("] Show area", sign.m_displaySwitch.GetHoverText());
         Use(sign.m_displaySwitch);
