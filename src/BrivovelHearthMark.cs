@@ -404,16 +404,12 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
     {
         if (!IsValid()) return;
         if (!m_nview.HasOwner()) m_nview.ClaimOwnership();
-        if (!m_nview.IsOwner()) return;
 
         float current = GetRadius();
         float newRadius = Mathf.Clamp(current + delta, MinRadius, MaxRadius);
         if (Mathf.Approximately(current, newRadius)) return;
 
-        m_nview.GetZDO().Set(ZdoKeyRadius, newRadius);
-        m_radius = newRadius;
-        ApplyRadiusVisuals(newRadius);
-        InvalidateAllConnectionCaches();
+        m_nview.InvokeRPC(RpcSetRadius, newRadius);
 
         ShowCenterMessage("$tag_hearthmark_msg_range_bal " + Mathf.RoundToInt(newRadius) + "m");
     }
@@ -841,6 +837,9 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
 
     private void UpdateLocalPlayerPresence()
     {
+        if (m_enabledVisual != null && m_enabledVisual.activeSelf != IsEnabled())
+            UpdateVisualState();
+
         if (!IsEnabled())
         {
             m_localPlayerInside = false;
