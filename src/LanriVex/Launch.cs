@@ -10,7 +10,7 @@ using BepInEx.Configuration;
 
 namespace LanriVex;
 
-[BepInPlugin("brivovel.beldevio.LanriVex", "LanriVex", "1.0.3")]
+[BepInPlugin(PluginGUID, PluginName, PluginVersion)]
 public class Launch : BaseUnityPlugin
 {
     /// <summary>
@@ -94,7 +94,7 @@ public class Launch : BaseUnityPlugin
 
     public const string PluginVersion = "1.0.3";
 
-    private readonly Harmony harmony = new Harmony("brivovel.beldevio.LanriVex");
+    private readonly Harmony harmony = new Harmony(PluginGUID);
 
     public static JsonLoader jsonLoader = new JsonLoader();
 
@@ -215,7 +215,7 @@ public class Launch : BaseUnityPlugin
         brivovelHearthMark.m_name = "$tag_hearthmark_name_bal";
         // The radius also sizes the area marker circle and the trigger collider in the helpers
         // below.
-        brivovelHearthMark.m_radius = 15f;
+        brivovelHearthMark.m_radius = BrivovelHearthMark.DefaultRadius;
         brivovelHearthMark.m_updateConnectionsInterval = 2f;
         brivovelHearthMark.m_requireWardAccess = true;
         brivovelHearthMark.m_localZoneMessageCooldown = 4f;
