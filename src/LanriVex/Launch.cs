@@ -27,27 +27,27 @@ public class Launch : BaseUnityPlugin
                 return;
             }
 
-            GameObject gameObject = __instance.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "Hammer");
-            if ((UnityEngine.Object)gameObject == (UnityEngine.Object)null)
+            GameObject hammer = __instance.m_prefabs.Find(x => x.name == "Hammer");
+            if (hammer == null)
             {
                 return;
             }
 
-            ItemDrop component = gameObject.GetComponent<ItemDrop>();
-            if ((UnityEngine.Object)component == (UnityEngine.Object)null)
+            ItemDrop itemDrop = hammer.GetComponent<ItemDrop>();
+            if (itemDrop == null)
             {
                 return;
             }
 
-            PieceTable buildPieces = component.m_itemData.m_shared.m_buildPieces;
-            if ((UnityEngine.Object)buildPieces == (UnityEngine.Object)null)
+            PieceTable buildPieces = itemDrop.m_itemData.m_shared.m_buildPieces;
+            if (buildPieces == null)
             {
                 return;
             }
 
             foreach (GameObject prefab in prefabs)
             {
-                if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+                if (prefab == null)
                 {
                     continue;
                 }
@@ -56,7 +56,7 @@ public class Launch : BaseUnityPlugin
                 // after the loop.
                 ShaderReplacment.Replace(prefab);
 
-                if (((UnityEngine.Object)prefab).name == "piece_hearthmark_bal")
+                if (prefab.name == "piece_hearthmark_bal")
                 {
                     // Setup runs before the recipe because EnsurePiece supplies the Piece
                     // component the recipe needs.
@@ -64,19 +64,19 @@ public class Launch : BaseUnityPlugin
                     CreateHearthMarkRecipe(prefab, __instance);
                 }
 
-                if (((UnityEngine.Object)prefab).name == "piece_standsign_bal")
+                if (prefab.name == "piece_standsign_bal")
                 {
                     CreateSignStandRecipe(prefab, __instance);
                 }
 
                 // Matched by name so a repeat Awake does not add the piece to the hammer menu
                 // twice.
-                if (!buildPieces.m_pieces.Any(x => (UnityEngine.Object)x != (UnityEngine.Object)null && ((UnityEngine.Object)x).name == ((UnityEngine.Object)prefab).name))
+                if (!buildPieces.m_pieces.Any(x => x != null && x.name == prefab.name))
                 {
                     buildPieces.m_pieces.Add(prefab);
                 }
 
-                if (!__instance.m_prefabs.Any(x => (UnityEngine.Object)x != (UnityEngine.Object)null && ((UnityEngine.Object)x).name == ((UnityEngine.Object)prefab).name))
+                if (!__instance.m_prefabs.Any(x => x != null && x.name == prefab.name))
                 {
                     __instance.m_prefabs.Add(prefab);
                 }
@@ -102,9 +102,9 @@ public class Launch : BaseUnityPlugin
 
     private static readonly List<GameObject> prefabs = new List<GameObject>();
 
-    private static readonly string[] bundleNames = new string[1] { "hearthmark" };
+    private static readonly string[] bundleNames = new string[] { "hearthmark" };
 
-    private static readonly string[] prefabNames = new string[2] { "piece_hearthmark_bal", "piece_standsign_bal" };
+    private static readonly string[] prefabNames = new string[] { "piece_hearthmark_bal", "piece_standsign_bal" };
 
     private void Awake()
     {
@@ -127,7 +127,7 @@ public class Launch : BaseUnityPlugin
             // Only the last loaded bundle stays in this field; prefabs from every bundle are still
             // collected.
             assetBundle = GetAssetBundleFromResources(item);
-            if ((UnityEngine.Object)assetBundle != (UnityEngine.Object)null)
+            if (assetBundle != null)
             {
                 LoadPrefabs(assetBundle);
             }
@@ -139,7 +139,7 @@ public class Launch : BaseUnityPlugin
         Assembly executingAssembly = Assembly.GetExecutingAssembly();
         // Matches by suffix; SingleOrDefault throws if more than one resource name ends with the
         // filename.
-        string name = executingAssembly.GetManifestResourceNames().SingleOrDefault((string str) => str.EndsWith(filename));
+        string name = executingAssembly.GetManifestResourceNames().SingleOrDefault(str => str.EndsWith(filename));
         if (string.IsNullOrEmpty(name))
         {
             UnityEngine.Debug.LogError("[LanriVex] Missing embedded asset bundle: " + filename);
@@ -160,7 +160,7 @@ public class Launch : BaseUnityPlugin
 
     private static void LoadPrefabs(AssetBundle bundle)
     {
-        if ((UnityEngine.Object)bundle == (UnityEngine.Object)null)
+        if (bundle == null)
         {
             return;
         }
@@ -170,7 +170,7 @@ public class Launch : BaseUnityPlugin
             // Prefabs are looked up by their full asset path inside the bundle, so bundle layout
             // must match this folder.
             GameObject prefab = bundle.LoadAsset<GameObject>("Assets/Custom/LanriVex/Pieces/" + item + ".prefab");
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 UnityEngine.Debug.LogError("[LanriVex] Missing prefab in bundle: " + item);
                 continue;
@@ -179,7 +179,7 @@ public class Launch : BaseUnityPlugin
             // Activated so the registered prefab spawns active.
             prefab.SetActive(true);
             // Skips a second prefab whose name is already held.
-            if (!prefabs.Any(x => (UnityEngine.Object)x != (UnityEngine.Object)null && ((UnityEngine.Object)x).name == ((UnityEngine.Object)prefab).name))
+            if (!prefabs.Any(x => x != null && x.name == prefab.name))
             {
                 prefabs.Add(prefab);
             }
@@ -188,7 +188,7 @@ public class Launch : BaseUnityPlugin
 
     private static void SetupHearthMark(GameObject prefab, ZNetScene scene)
     {
-        if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || (UnityEngine.Object)scene == (UnityEngine.Object)null)
+        if (prefab == null || scene == null)
         {
             return;
         }
@@ -197,20 +197,20 @@ public class Launch : BaseUnityPlugin
         EnsurePiece(prefab);
 
         BrivovelHearthMark brivovelHearthMark = prefab.GetComponent<BrivovelHearthMark>();
-        if ((UnityEngine.Object)brivovelHearthMark == (UnityEngine.Object)null)
+        if (brivovelHearthMark == null)
         {
             brivovelHearthMark = prefab.AddComponent<BrivovelHearthMark>();
         }
 
         // Effects are borrowed from the ward prefab; when it is absent the mark keeps whatever
         // effects it already had.
-        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "guard_stone");
-        PrivateArea privateArea = ((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? gameObject.GetComponent<PrivateArea>() : null;
+        GameObject wardPrefab = scene.m_prefabs.Find(x => x.name == "guard_stone");
+        PrivateArea privateArea = (wardPrefab != null) ? wardPrefab.GetComponent<PrivateArea>() : null;
 
-        Transform transform = prefab.transform.Find("AreaMarker");
-        Transform transform2 = prefab.transform.Find("zone");
-        Transform transform3 = prefab.transform.Find("_enabled");
-        Transform transform4 = prefab.transform.Find("_disabled");
+        Transform areaMarker = prefab.transform.Find("AreaMarker");
+        Transform zone = prefab.transform.Find("zone");
+        Transform enabledVisual = prefab.transform.Find("_enabled");
+        Transform disabledVisual = prefab.transform.Find("_disabled");
 
         brivovelHearthMark.m_name = "$tag_hearthmark_name_bal";
         // The radius also sizes the area marker circle and the trigger collider in the helpers
@@ -226,20 +226,20 @@ public class Launch : BaseUnityPlugin
         brivovelHearthMark.m_radiusCharacterLimit = 8;
         // Without a child named "AreaMarker", falls back to the first CircleProjector anywhere
         // below, inactive ones included.
-        brivovelHearthMark.m_areaMarker = ((UnityEngine.Object)transform != (UnityEngine.Object)null) ? transform.GetComponent<CircleProjector>() : prefab.GetComponentInChildren<CircleProjector>(includeInactive: true);
-        brivovelHearthMark.m_enabledVisual = (((UnityEngine.Object)transform3 != (UnityEngine.Object)null) ? transform3.gameObject : null);
-        brivovelHearthMark.m_disabledVisual = (((UnityEngine.Object)transform4 != (UnityEngine.Object)null) ? transform4.gameObject : null);
-        brivovelHearthMark.m_triggerCollider = (((UnityEngine.Object)transform2 != (UnityEngine.Object)null) ? transform2.GetComponent<CapsuleCollider>() : null);
+        brivovelHearthMark.m_areaMarker = (areaMarker != null) ? areaMarker.GetComponent<CircleProjector>() : prefab.GetComponentInChildren<CircleProjector>(includeInactive: true);
+        brivovelHearthMark.m_enabledVisual = (enabledVisual != null) ? enabledVisual.gameObject : null;
+        brivovelHearthMark.m_disabledVisual = (disabledVisual != null) ? disabledVisual.gameObject : null;
+        brivovelHearthMark.m_triggerCollider = (zone != null) ? zone.GetComponent<CapsuleCollider>() : null;
         // Trigger creation is turned off, so a prefab without a "zone" capsule gets only the
         // warning below.
         brivovelHearthMark.m_createTriggerIfMissing = false;
 
-        if ((UnityEngine.Object)brivovelHearthMark.m_triggerCollider == (UnityEngine.Object)null)
+        if (brivovelHearthMark.m_triggerCollider == null)
         {
-            UnityEngine.Debug.LogWarning("[LanriVex] Missing CapsuleCollider on child 'zone' in prefab '" + ((UnityEngine.Object)prefab).name + "'.");
+            UnityEngine.Debug.LogWarning("[LanriVex] Missing CapsuleCollider on child 'zone' in prefab '" + prefab.name + "'.");
         }
 
-        if ((UnityEngine.Object)privateArea != (UnityEngine.Object)null)
+        if (privateArea != null)
         {
             brivovelHearthMark.m_connectEffect = privateArea.m_connectEffect;
             brivovelHearthMark.m_inRangeEffect = privateArea.m_inRangeEffect;
@@ -254,7 +254,7 @@ public class Launch : BaseUnityPlugin
 
     private static void SetupAreaMarker(BrivovelHearthMark mark)
     {
-        if ((UnityEngine.Object)mark == (UnityEngine.Object)null || (UnityEngine.Object)mark.m_areaMarker == (UnityEngine.Object)null)
+        if (mark == null || mark.m_areaMarker == null)
         {
             return;
         }
@@ -266,7 +266,7 @@ public class Launch : BaseUnityPlugin
 
     private static void SetupTrigger(BrivovelHearthMark mark)
     {
-        if ((UnityEngine.Object)mark == (UnityEngine.Object)null || (UnityEngine.Object)mark.m_triggerCollider == (UnityEngine.Object)null)
+        if (mark == null || mark.m_triggerCollider == null)
         {
             return;
         }
@@ -278,18 +278,18 @@ public class Launch : BaseUnityPlugin
 
     private static void SetupVisualStateObjects(BrivovelHearthMark mark)
     {
-        if ((UnityEngine.Object)mark == (UnityEngine.Object)null)
+        if (mark == null)
         {
             return;
         }
 
-        if ((UnityEngine.Object)mark.m_enabledVisual != (UnityEngine.Object)null)
+        if (mark.m_enabledVisual != null)
         {
             // The piece starts in the enabled look.
             mark.m_enabledVisual.SetActive(value: true);
         }
 
-        if ((UnityEngine.Object)mark.m_disabledVisual != (UnityEngine.Object)null)
+        if (mark.m_disabledVisual != null)
         {
             mark.m_disabledVisual.SetActive(value: false);
         }
@@ -297,7 +297,7 @@ public class Launch : BaseUnityPlugin
 
     private static void EnsureZNetView(GameObject prefab)
     {
-        if ((UnityEngine.Object)prefab.GetComponent<ZNetView>() != (UnityEngine.Object)null)
+        if (prefab.GetComponent<ZNetView>() != null)
         {
             return;
         }
@@ -310,7 +310,7 @@ public class Launch : BaseUnityPlugin
 
     private static void EnsurePiece(GameObject prefab)
     {
-        if ((UnityEngine.Object)prefab.GetComponent<Piece>() == (UnityEngine.Object)null)
+        if (prefab.GetComponent<Piece>() == null)
         {
             prefab.AddComponent<Piece>();
         }
@@ -319,7 +319,7 @@ public class Launch : BaseUnityPlugin
     private static void CreateHearthMarkRecipe(GameObject prefab, ZNetScene scene)
     {
         Piece piece = prefab.GetComponent<Piece>();
-        if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+        if (piece == null)
         {
             return;
         }
@@ -328,27 +328,27 @@ public class Launch : BaseUnityPlugin
         piece.m_description = "$piece_hearthtmark_bal_description";
         piece.m_category = Piece.PieceCategory.Misc;
 
-        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "piece_workbench");
-        if ((UnityEngine.Object)gameObject != (UnityEngine.Object)null)
+        GameObject workbench = scene.m_prefabs.Find(x => x.name == "piece_workbench");
+        if (workbench != null)
         {
-            piece.m_craftingStation = gameObject.GetComponent<CraftingStation>();
+            piece.m_craftingStation = workbench.GetComponent<CraftingStation>();
         }
 
         // Requirements whose item prefab is not found are dropped, so the recipe may hold fewer
         // than four entries.
-        piece.m_resources = new Piece.Requirement[4]
+        piece.m_resources = new Piece.Requirement[]
         {
             Requirement(scene, "Thunderstone", 1),
             Requirement(scene, "Feathers", 3),
             Requirement(scene, "FineWood", 2),
             Requirement(scene, "BoneFragments", 3)
-        }.Where<Piece.Requirement>(x => (UnityEngine.Object)x.m_resItem != (UnityEngine.Object)null).ToArray<Piece.Requirement>();
+        }.Where(x => x.m_resItem != null).ToArray();
     }
 
     private static void CreateSignStandRecipe(GameObject prefab, ZNetScene scene)
     {
         Piece piece = prefab.GetComponent<Piece>();
-        if ((UnityEngine.Object)piece == (UnityEngine.Object)null)
+        if (piece == null)
         {
             return;
         }
@@ -357,29 +357,29 @@ public class Launch : BaseUnityPlugin
         piece.m_description = "";
         piece.m_category = Piece.PieceCategory.Misc;
 
-        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == "forge");
-        if ((UnityEngine.Object)gameObject != (UnityEngine.Object)null)
+        GameObject forge = scene.m_prefabs.Find(x => x.name == "forge");
+        if (forge != null)
         {
-            piece.m_craftingStation = gameObject.GetComponent<CraftingStation>();
+            piece.m_craftingStation = forge.GetComponent<CraftingStation>();
         }
 
-        piece.m_resources = new Piece.Requirement[3]
+        piece.m_resources = new Piece.Requirement[]
         {
             Requirement(scene, "Copper", 2),
             Requirement(scene, "FineWood", 6),
             Requirement(scene, "Coal", 1)
-        }.Where<Piece.Requirement>(x => (UnityEngine.Object)x.m_resItem != (UnityEngine.Object)null).ToArray<Piece.Requirement>();
+        }.Where(x => x.m_resItem != null).ToArray();
     }
 
     private static Piece.Requirement Requirement(ZNetScene scene, string prefabName, int amount)
     {
-        GameObject gameObject = scene.m_prefabs.Find(x => ((UnityEngine.Object)x).name == prefabName);
+        GameObject itemPrefab = scene.m_prefabs.Find(x => x.name == prefabName);
         // m_recover returns the materials when the piece is removed.
         return new Piece.Requirement
         {
             m_amount = amount,
             m_recover = true,
-            m_resItem = ((UnityEngine.Object)gameObject != (UnityEngine.Object)null) ? gameObject.GetComponent<ItemDrop>() : null
+            m_resItem = (itemPrefab != null) ? itemPrefab.GetComponent<ItemDrop>() : null
         };
     }
 }
