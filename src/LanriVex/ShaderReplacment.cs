@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace LanriVex;
 
@@ -12,7 +11,7 @@ namespace LanriVex;
 /// </summary>
 public class ShaderReplacment
 {
-	public string[] shaderlist = new string[49]
+	public string[] shaderlist = new string[]
 	{
 		"Custom/AlphaParticle",
 		"Custom/Blob",
@@ -89,27 +88,26 @@ public class ShaderReplacment
 	/// </summary>
 	public static Shader findShader(string name)
 	{
-		Shader[] array = Resources.FindObjectsOfTypeAll<Shader>();
-		if (array.Length == 0)
+		if (Resources.FindObjectsOfTypeAll<Shader>().Length == 0)
 		{
 			Debug.LogWarning("SHADER LIST IS EMPTY!");
 			return null;
 		}
-		return shaders.Find((Shader x) => ((Object)x).name == name);
+		return shaders.Find(x => x.name == name);
 	}
 
 	public static Shader GetShaderByName(string name)
 	{
 		// Only the requested name is trimmed, so a cached shader whose own name has surrounding
 		// spaces will not match.
-		return shaders.Find((Shader x) => ((Object)x).name == name.Trim());
+		return shaders.Find(x => x.name == name.Trim());
 	}
 
 	public static void debugShaderList(List<Shader> shadersRes)
 	{
 		foreach (Shader item in shadersRes)
 		{
-			Debug.LogWarning("SHADER NAME IS: " + ((Object)item).name);
+			Debug.LogWarning("SHADER NAME IS: " + item.name);
 		}
 		debug = false;
 	}
@@ -122,20 +120,18 @@ public class ShaderReplacment
 
 	public static void GetMaterialsInPrefab(GameObject gameObject)
 	{
-		Renderer[] componentsInChildren = gameObject.GetComponentsInChildren<Renderer>(includeInactive: true);
-		foreach (Renderer val in componentsInChildren)
+		foreach (Renderer renderer in gameObject.GetComponentsInChildren<Renderer>(includeInactive: true))
 		{
-			Material[] sharedMaterials = val.sharedMaterials;
+			Material[] sharedMaterials = renderer.sharedMaterials;
 			if (sharedMaterials == null || sharedMaterials.Length == 0)
 			{
 				continue;
 			}
-			Material[] array = sharedMaterials;
-			foreach (Material val2 in array)
+			foreach (Material material in sharedMaterials)
 			{
-				if ((Object)(object)val2 != (Object)null)
+				if (material != null)
 				{
-					materialsInPrefabs.Add(val2);
+					materialsInPrefabs.Add(material);
 				}
 			}
 		}
@@ -147,21 +143,20 @@ public class ShaderReplacment
 	/// </summary>
 	public static void getMeShaders()
 	{
-		AssetBundle[] array = Resources.FindObjectsOfTypeAll<AssetBundle>();
-		foreach (AssetBundle val in array)
+		foreach (AssetBundle bundle in Resources.FindObjectsOfTypeAll<AssetBundle>())
 		{
 			try
 			{
 				// Streamed scene bundles reject LoadAllAssets, so their assets are loaded one by
 				// one by name and nulls are dropped.
-				IEnumerable<Shader> enumerable = ((!val.isStreamedSceneAssetBundle) ? val.LoadAllAssets<Shader>() : from shader in val.GetAllAssetNames().Select(val.LoadAsset<Shader>)
-					where (Object?)shader != (Object?)null
-					select shader);
-				if (enumerable == null)
+				IEnumerable<Shader> bundleShaders = !bundle.isStreamedSceneAssetBundle ? bundle.LoadAllAssets<Shader>() : from shader in bundle.GetAllAssetNames().Select(bundle.LoadAsset<Shader>)
+					where shader != null
+					select shader;
+				if (bundleShaders == null)
 				{
 					continue;
 				}
-				foreach (Shader item in enumerable)
+				foreach (Shader item in bundleShaders)
 				{
 					CachedShaders.Add(item);
 				}
@@ -178,37 +173,37 @@ public class ShaderReplacment
 		// Appends on every call, so repeated runs add duplicate entries; lookups still return the
 		// first match.
 		shaders.AddRange(CachedShaders);
-		foreach (Material materialsInPrefab in materialsInPrefabs)
+		foreach (Material material in materialsInPrefabs)
 		{
-			Shader shader = materialsInPrefab.shader;
-			if (!((Object)(object)shader == (Object)null))
+			Shader shader = material.shader;
+			if (shader != null)
 			{
-				string text = ((Object)shader).name;
-				if (text == "Standard")
+				string shaderName = shader.name;
+				if (shaderName == "Standard")
 				{
 					continue;
 				}
 				// Only shaders whose name carries this prefix are remapped; all others keep their
 				// current shader.
-				if (text.Contains("Brivovel"))
+				if (shaderName.Contains("Brivovel"))
 				{
-					setProperValue(materialsInPrefab, text);
+					setProperShader(material, shaderName);
 				}
 			}
 		}
 	}
 
-	private static void setProperValue(Material material, string shaderName)
+	private static void setProperShader(Material material, string shaderName)
 	{
 		// Example: "Brivovel/Piece" becomes "Custom/Piece" before checkNaming adjusts particle
 		// families.
-		string text = shaderName.Replace("Brivovel", "Custom");
-		text = checkNaming(text);
-		Shader shaderByName = GetShaderByName(text);
-		if ((Object)(object)shaderByName == (Object)null)
+		string targetName = shaderName.Replace("Brivovel", "Custom");
+		targetName = checkNaming(targetName);
+		Shader shaderByName = GetShaderByName(targetName);
+		if (shaderByName == null)
 		{
 			// The material keeps its old shader when no match is found.
-			Debug.LogWarning("Shader not found " + text);
+			Debug.LogWarning("Shader not found " + targetName);
 		}
 		else
 		{
