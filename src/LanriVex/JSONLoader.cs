@@ -15,49 +15,45 @@ public class JsonLoader
     {
         LoadTranslations();
         // The path is set after translations load; LoadTranslations finds its folder on its own.
-        justDefaultPath();
+        setDefaultPath();
     }
 
-    public void justDefaultPath()
+    public void setDefaultPath()
     {
-        string configPath = Paths.ConfigPath;
-        string text = Path.Combine(configPath, "LanriVex-translation/");
-        defaultPath = text;
+        defaultPath = Path.Combine(Paths.ConfigPath, "LanriVex-translation/");
     }
 
     public void createDefaultPath()
     {
-        string configPath = Paths.ConfigPath;
-        string text = Path.Combine(configPath, "LanriVex-translation/");
-        if (!Directory.Exists(text))
+        string folder = Path.Combine(Paths.ConfigPath, "LanriVex-translation/");
+        if (!Directory.Exists(folder))
         {
-            CreateFolder(text);
+            CreateFolder(folder);
         }
         else
         {
-            Debug.Log("LanriVex: Folder already exists: " + text);
+            Debug.Log("LanriVex: Folder already exists: " + folder);
         }
-        defaultPath = text;
+        defaultPath = folder;
     }
 
     /// <summary>
     /// Creates the translation folder if missing, then lists files matching the extension pattern.
     /// Only the top level is searched.
     /// </summary>
-    private string[] jsonFilePath(string folderName, string extension)
+    private string[] jsonFilePaths(string folderName, string extension)
     {
-        string configPath = Paths.ConfigPath;
-        string text = Path.Combine(configPath, "LanriVex-translation/");
-        if (!Directory.Exists(text))
+        string folder = Path.Combine(Paths.ConfigPath, "LanriVex-translation/");
+        if (!Directory.Exists(folder))
         {
-            CreateFolder(text);
+            CreateFolder(folder);
         }
         else
         {
-            Debug.Log("LanriVex: Folder already exists: " + text);
+            Debug.Log("LanriVex: Folder already exists: " + folder);
         }
 
-        string[] files = Directory.GetFiles(text, extension);
+        string[] files = Directory.GetFiles(folder, extension);
         Debug.Log("LanriVex:" + folderName + " Json Files Found: " + files.Length);
         return files;
     }
@@ -81,23 +77,22 @@ public class JsonLoader
 
     private void LoadTranslations()
     {
-        int num = 0;
-        string[] array = jsonFilePath("Translation", "*.json");
-        foreach (string text in array)
+        int loaded = 0;
+        foreach (string file in jsonFilePaths("Translation", "*.json"))
         {
             // The file name without extension is the language key, e.g. "German.json" is stored
             // under "German".
-            string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(text);
-            string text2 = File.ReadAllText(text);
+            string language = Path.GetFileNameWithoutExtension(file);
+            string json = File.ReadAllText(file);
             // Malformed JSON skips this file only; the remaining files still load.
             JsonData jsonData;
             try
             {
-                jsonData = JsonMapper.ToObject(text2);
+                jsonData = JsonMapper.ToObject(json);
             }
             catch (JsonException)
             {
-                Debug.LogError("LanriVex: Loading FAILED file: " + text);
+                Debug.LogError("LanriVex: Loading FAILED file: " + file);
                 continue;
             }
             Dictionary<string, string> dictionary = new();
@@ -111,15 +106,15 @@ public class JsonLoader
             {
                 // Add throws if the language key already exists, so calling this twice fails on
                 // the first file.
-                BrivovelTranslator.translations.Add(fileNameWithoutExtension, dictionary);
-                Debug.Log("LanriVex: Json Files Language: " + fileNameWithoutExtension);
-                num++;
+                BrivovelTranslator.translations.Add(language, dictionary);
+                Debug.Log("LanriVex: Json Files Language: " + language);
+                loaded++;
             }
             else
             {
-                Debug.LogError("LanriVex: Loading FAILED file: " + text);
+                Debug.LogError("LanriVex: Loading FAILED file: " + file);
             }
         }
-        Debug.Log("LanriVex: Translation JsonFiles Loaded: " + num);
+        Debug.Log("LanriVex: Translation JsonFiles Loaded: " + loaded);
     }
 }
