@@ -60,10 +60,10 @@ internal static class TranslationPatches
         Dictionary<string, string> dictionary = BrivovelTranslator.getLanguage("English");
         if (!string.Equals(language, "English", StringComparison.OrdinalIgnoreCase))
         {
-            Dictionary<string, string> language2 = BrivovelTranslator.getLanguage(language);
-            if (language2 != null)
+            Dictionary<string, string> languageTranslations = BrivovelTranslator.getLanguage(language);
+            if (languageTranslations != null)
             {
-                dictionary = language2;
+                dictionary = languageTranslations;
             }
             else
             {
@@ -91,9 +91,9 @@ internal static class TranslationPatches
         }
         else
         {
-            foreach (KeyValuePair<string, string> item2 in translations)
+            foreach (KeyValuePair<string, string> item in translations)
             {
-                Localization.instance.AddWord(item2.Key, item2.Value);
+                Localization.instance.AddWord(item.Key, item.Value);
             }
         }
     }
