@@ -476,19 +476,19 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
     private void SetRadiusFromInput(string text)
     {
         string clean = (text ?? string.Empty).Trim();
-        if (!float.TryParse(clean, NumberStyles.Float, CultureInfo.InvariantCulture, out float val))
+        if (!float.TryParse(clean, NumberStyles.Float, CultureInfo.InvariantCulture, out float radius))
         {
             ShowCenterMessage("$tag_hearthmark_msg_radius_not_number_bal");
             return;
         }
-        if (val < MinRadius || val > MaxRadius)
+        if (radius < MinRadius || radius > MaxRadius)
         {
             ShowCenterMessage("$tag_hearthmark_msg_radius_invalid_bal");
             return;
         }
 
-        m_nview.InvokeRPC(RpcSetRadius, val);
-        ShowCenterMessage("$tag_hearthmark_msg_radius_set_bal: " + Mathf.RoundToInt(val) + "m");
+        m_nview.InvokeRPC(RpcSetRadius, radius);
+        ShowCenterMessage("$tag_hearthmark_msg_radius_set_bal: " + Mathf.RoundToInt(radius) + "m");
     }
 
     private void SetMessageCooldownFromInput(string text)
@@ -662,7 +662,7 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
                 BrivovelHearthMark other = s_all[i];
                 if (!IsValidMark(other) || other.m_tempChecked)
                     continue;
-                if (!AreTalismansConnected(area, other))
+                if (!AreAreasConnected(area, other))
                     continue;
 
                 other.m_tempChecked = true;
@@ -672,7 +672,7 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
         }
     }
 
-    private static bool AreTalismansConnected(BrivovelHearthMark a, BrivovelHearthMark b)
+    private static bool AreAreasConnected(BrivovelHearthMark a, BrivovelHearthMark b)
     {
         if (a == null || b == null || ReferenceEquals(a, b))           return false;
         if (!a.IsEnabled() || !b.IsEnabled())                         return false;
@@ -750,7 +750,7 @@ public class BrivovelHearthMark : MonoBehaviour, TextReceiver, Hoverable, Intera
         {
             BrivovelHearthMark other = s_all[i];
             if (IsValidMark(other) && !ReferenceEquals(other, this) && other.IsEnabled() &&
-                AreTalismansConnected(this, other))
+                AreAreasConnected(this, other))
                 areas.Add(other);
         }
 
