@@ -389,7 +389,7 @@ public class BuildPieceNamedZone : MonoBehaviour, TextReceiver
         if (m_triggerCollider == null)
             return;
 
-        m_triggerCollider.radius = (float)radius;
+        m_triggerCollider.radius = radius;
     }
 
     private void ApplyRadiusToProjector(int radius)
@@ -471,7 +471,6 @@ public class BuildPieceNamedZone : MonoBehaviour, TextReceiver
     {
         if (!IsValid()) return string.Empty;
 
-        string currentName = GetZoneName();
         string hover = $"{GetPieceName()}: {GetDisplayName()}\n" +
                        "[<color=yellow><b>$KEY_Use</b></color>] $tag_housezone_set_name"; 
         return Localize(hover);
@@ -497,7 +496,6 @@ public class BuildPieceNamedZone : MonoBehaviour, TextReceiver
 
         bool visible = IsAreaMarkerVisible();
 
-        string state = visible ? TagHoverDisplayOn : TagHoverDisplayOff;
         string action = visible ? TagHoverDisplayHide : TagHoverDisplayShow;
         string hover = $"{GetPieceName()}: {GetDisplayName()}\n" +
                        "[<color=yellow><b>$KEY_Use</b></color>] " + action + "\n";
@@ -554,7 +552,7 @@ public class BuildPieceNamedZone : MonoBehaviour, TextReceiver
         if (trimmed.Length > m_nameCharacterLimit)
             trimmed = trimmed.Substring(0, m_nameCharacterLimit);
 
-        m_nview.InvokeRPC(RpcSetName, new object[] { trimmed });
+        m_nview.InvokeRPC(RpcSetName, trimmed);
         ShowCenterMessage(TagMsgNameSet + ": " + trimmed);
     }
 
@@ -578,7 +576,7 @@ public class BuildPieceNamedZone : MonoBehaviour, TextReceiver
         // The radius is applied locally at once; the owner stores it through the RPC, and the RPC
         // checks the range again.
         ApplyRadiusVisuals(radius);
-        m_nview.InvokeRPC(RpcSetRadius, new object[] { radius });
+        m_nview.InvokeRPC(RpcSetRadius, radius);
         ShowCenterMessage(TagMsgRadiusSet + ": " + radius.ToString(CultureInfo.InvariantCulture) + "m");
     }
 
